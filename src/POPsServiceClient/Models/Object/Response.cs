@@ -1,0 +1,12 @@
+namespace POPsServiceClient.Models
+{
+    public class Response
+    {
+        public Response()
+        {
+        }
+
+        public bool CommandProcessError { get; set; }
+        public object CommandResult { get; set; }
+    }
+}
