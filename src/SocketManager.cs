@@ -100,7 +100,7 @@ namespace POPsServiceClient
                 Response response = JsonConvert.DeserializeObject<Response>(dataReceivedString);
                 return response;
             }
-            catch (SocketException se) when (se.SocketErrorCode == SocketError.Shutdown || se.SocketErrorCode == SocketError.Interrupted)
+            catch (SocketException se) when (se.SocketErrorCode == SocketError.Shutdown || se.SocketErrorCode == SocketError.Interrupted || se.SocketErrorCode == SocketError.ConnectionAborted)
             {
                 //timeout or cancellation
                 throw new OperationCanceledException();
