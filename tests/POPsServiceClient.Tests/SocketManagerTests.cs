@@ -40,6 +40,7 @@ namespace POPsServiceClient.Tests
             Assert.False(manager.IsListening);
             await Assert.ThrowsAnyAsync<SocketException>(() => Send("Add", new object[] { 1 }));
 
+            await Task.Delay(1000); // StartReceiving restarts only once the stopped listening task has ended
             manager.StartReceiving();
             Assert.True(await TestReceiver.WaitUntil(() => manager.IsListening));
             Assert.Equal(7L, (await Send("Add", new object[] { 3, 4 })).CommandResult);
