@@ -153,7 +153,11 @@ namespace POPsServiceClient
         private async void DeleteAfterRequset(int delayInSecond, string targetUsername, string key)
         {
             await Task.Delay(TimeSpan.FromSeconds(delayInSecond));
-            await m_firebaseClient.Child(targetUsername).Child(REQUEST).Child(key).DeleteAsync();
+            try
+            {
+                await m_firebaseClient.Child(targetUsername).Child(REQUEST).Child(key).DeleteAsync();
+            }
+            catch { }
         }
 
         private void OnError(Exception obj)
@@ -194,7 +198,7 @@ namespace POPsServiceClient
             foreach (var item in data)
             {
                 requests.Add(item.Object);
-                m_firebaseClient.Child(username).Child(NOTIFICATION).Child(item.Key).DeleteAsync();
+                await m_firebaseClient.Child(username).Child(NOTIFICATION).Child(item.Key).DeleteAsync();
             }
 
             return requests;
@@ -237,7 +241,7 @@ namespace POPsServiceClient
                                         catch { }
                                     });
 
-                                    m_firebaseClient.Child(targetUsername).Child(REQUEST).Child(request.Key).DeleteAsync();
+                                    await m_firebaseClient.Child(targetUsername).Child(REQUEST).Child(request.Key).DeleteAsync();
                                 }
                             }
                         }
@@ -282,7 +286,7 @@ namespace POPsServiceClient
                                         catch { }
                                     });
 
-                                    m_firebaseClient.Child(targetUsername).Child(NOTIFICATION).Child(item.Key).DeleteAsync();
+                                    await m_firebaseClient.Child(targetUsername).Child(NOTIFICATION).Child(item.Key).DeleteAsync();
                                 }
                             }
                         }

@@ -15,6 +15,7 @@ namespace POPsServiceClient
     {
         public bool IsListening { get; set; }
         private const int PORT = 41255;
+        private const int MAX_DATA_LENGTH = 16 * 1024 * 1024; // longest request taken from a peer
 
         private Socket listener = null;
 
@@ -186,7 +187,14 @@ namespace POPsServiceClient
                     return;
                 }
 
-                state.dataBuffer = new byte[BitConverter.ToInt32(state.sizeBuffer, 0)];
+                int dataLength = BitConverter.ToInt32(state.sizeBuffer, 0);
+                if (dataLength < 0 || dataLength > MAX_DATA_LENGTH)
+                {
+                    SutdownSocket(handler);
+                    return;
+                }
+
+                state.dataBuffer = new byte[dataLength];
                 handler.BeginReceive(state.dataBuffer, 0, state.dataBuffer.Length, SocketFlags.None, new AsyncCallback(ReadDataCallback), state);
             }
             catch { }

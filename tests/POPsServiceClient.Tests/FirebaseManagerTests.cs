@@ -3,6 +3,7 @@ using Firebase.Database.Query;
 using POPsServiceClient.Models;
 using System;
 using System.Diagnostics;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -56,6 +57,27 @@ namespace POPsServiceClient.Tests
                 Assert.InRange(watch.Elapsed.TotalSeconds, 1.9, 9);
                 Assert.Empty(await Node("timeout-user").Child("Request").OnceAsync<Request>());
             }
+        }
+
+        [Fact]
+        public async Task RefusedDeleteAfterSecondDoesNotEscape()
+        {
+            // A database that takes the request and refuses its delete.
+            var database = new HttpListener();
+            database.Prefixes.Add("http://127.0.0.1:5001/");
+            database.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var context = await database.GetContextAsync();
+                    context.Response.StatusCode = context.Request.HttpMethod == "DELETE" ? 403 : 200;
+                    context.Response.Close();
+                }
+            });
+            using (var sender = new FirebaseManager("http://127.0.0.1:5001/", "test-secret", TimeSpan.FromSeconds(10)))
+                await Assert.ThrowsAsync<TimeoutException>(() => sender.SendAndWaitForResponse("refused-user", new Request("Add", new object[] { 1 }, "sender"), 1, 2));
+            database.Stop();
         }
 
         [Fact]

@@ -47,6 +47,18 @@ namespace POPsServiceClient.Tests
         }
 
         [Fact]
+        public void LengthPrefixOutOfRangeClosesTheConnection()
+        {
+            foreach (var length in new[] { -1, int.MaxValue })
+                using (var client = new Socket(SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 })
+                {
+                    client.Connect(IPAddress.Loopback, 41255);
+                    client.Send(BitConverter.GetBytes(length));
+                    Assert.Equal(0, client.Receive(new byte[1]));
+                }
+        }
+
+        [Fact]
         public async Task ReceiverThatThrowsGivesCommandProcessError()
         {
             var response = await Send("Unknown", new object[0]);
