@@ -6,7 +6,7 @@ namespace POPsServiceClient
 {
     internal static class ExtensionMethods
     {
-        internal static async Task<Response> TimeoutAfter(this Task<Response> task, CancellationTokenSource cancellationToken, System.TimeSpan timeout)
+        internal static async Task<Response> TimeoutAfter(this Task<Response> task, CancellationTokenSource cancellationTokenSource, System.TimeSpan timeout)
         {
             using (var timeoutCancellationTokenSource = new CancellationTokenSource())
             {
@@ -17,8 +17,8 @@ namespace POPsServiceClient
                 }
                 else
                 {
-                    if (!cancellationToken.IsCancellationRequested)
-                        cancellationToken?.Cancel();
+                    if (!cancellationTokenSource.IsCancellationRequested)
+                        cancellationTokenSource?.Cancel();
 
                     throw new System.TimeoutException("The operation has timed out.");
                 }

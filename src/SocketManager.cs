@@ -47,8 +47,8 @@ namespace POPsServiceClient
 
                 int totalReceived = 0;
 
-                byte[] bufferSize = new byte[4];
-                byte[] bufferData = null;
+                byte[] sizeBuffer = new byte[4];
+                byte[] dataBuffer = null;
 
                 System.Timers.Timer cancellationTimer = new System.Timers.Timer(1000) { AutoReset = false };
                 cancellationTimer.Elapsed += (o, e) =>
@@ -84,11 +84,11 @@ namespace POPsServiceClient
                     client.Send(dataBytes);
 
                     totalReceived = 0;
-                    WaitUntilFullDataBack(client, ref totalReceived, ref bufferSize);
+                    WaitUntilFullDataBack(client, ref totalReceived, ref sizeBuffer);
 
                     totalReceived = 0;
-                    bufferData = new byte[BitConverter.ToInt32(bufferSize, 0)];
-                    WaitUntilFullDataBack(client, ref totalReceived, ref bufferData);
+                    dataBuffer = new byte[BitConverter.ToInt32(sizeBuffer, 0)];
+                    WaitUntilFullDataBack(client, ref totalReceived, ref dataBuffer);
 
                     client.Send(new byte[] { 1 });
                 });
@@ -96,7 +96,7 @@ namespace POPsServiceClient
                 cancellationTimer.Stop();
                 cancellationTimer.Dispose();
 
-                string dataReceivedString = Encoding.UTF8.GetString(bufferData);
+                string dataReceivedString = Encoding.UTF8.GetString(dataBuffer);
 
                 Response response = JsonConvert.DeserializeObject<Response>(dataReceivedString);
                 return response;
