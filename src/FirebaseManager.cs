@@ -17,7 +17,7 @@ namespace POPsServiceClient
         private const string NOTIFICATION = "Notification";
         private const string ALIVE_USERS = "Alive_Users";
 
-        Firebase.Database.FirebaseClient m_firebaseClient = null;
+        FirebaseClient m_firebaseClient = null;
 
         private TimeSpan timeout;
         private readonly string BASE_URL;
@@ -221,32 +221,30 @@ namespace POPsServiceClient
             {
                 while (listOfSubscribes.Contains(targetUsername))
                 {
+                    try
                     {
-                        try
+                        var requests = await m_firebaseClient.Child(targetUsername).Child(REQUEST).OnceAsync<Request>();
+
+                        foreach (var request in requests)
                         {
-                            var requests = await m_firebaseClient.Child(targetUsername).Child(REQUEST).OnceAsync<Request>();
-
-                            foreach (var request in requests)
+                            if (request.Object != null)
                             {
-                                if (request.Object != null)
+                                // Response asap
+                                Task.Run(() =>
                                 {
-                                    // Response asap
-                                    Task.Run(() =>
+                                    try
                                     {
-                                        try
-                                        {
-                                            Response response = this.ExecuteCommand(request.Object);
-                                            m_firebaseClient.Child(targetUsername).Child(RESPONSE).Child(request.Key).PutAsync(JsonConvert.SerializeObject(response));
-                                        }
-                                        catch { }
-                                    });
+                                        Response response = this.ExecuteCommand(request.Object);
+                                        m_firebaseClient.Child(targetUsername).Child(RESPONSE).Child(request.Key).PutAsync(JsonConvert.SerializeObject(response));
+                                    }
+                                    catch { }
+                                });
 
-                                    await m_firebaseClient.Child(targetUsername).Child(REQUEST).Child(request.Key).DeleteAsync();
-                                }
+                                await m_firebaseClient.Child(targetUsername).Child(REQUEST).Child(request.Key).DeleteAsync();
                             }
                         }
-                        catch { }
                     }
+                    catch { }
                 }
             });
         }
@@ -268,30 +266,28 @@ namespace POPsServiceClient
             {
                 while (listOfNotifier.Contains(targetUsername))
                 {
+                    try
                     {
-                        try
+                        var notifications = await m_firebaseClient.Child(targetUsername).Child(NOTIFICATION).OnceAsync<Request>();
+
+                        foreach (var item in notifications)
                         {
-                            var notifications = await m_firebaseClient.Child(targetUsername).Child(NOTIFICATION).OnceAsync<Request>();
-
-                            foreach (var item in notifications)
+                            if (item.Object != null)
                             {
-                                if (item.Object != null)
+                                Task.Run(() =>
                                 {
-                                    Task.Run(() =>
+                                    try
                                     {
-                                        try
-                                        {
-                                            this.ExecuteCommand(item.Object);
-                                        }
-                                        catch { }
-                                    });
+                                        this.ExecuteCommand(item.Object);
+                                    }
+                                    catch { }
+                                });
 
-                                    await m_firebaseClient.Child(targetUsername).Child(NOTIFICATION).Child(item.Key).DeleteAsync();
-                                }
+                                await m_firebaseClient.Child(targetUsername).Child(NOTIFICATION).Child(item.Key).DeleteAsync();
                             }
                         }
-                        catch { }
                     }
+                    catch { }
                 }
             });
         }

@@ -272,7 +272,7 @@ namespace POPsServiceClient
             {
                 while (totalReceived < buffer.Length)
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     var result = sock.Receive(buffer, totalReceived, buffer.Length - totalReceived, SocketFlags.None);
                     if (result == 0)
                     {
